@@ -16,7 +16,7 @@ namespace Uniplayer_Launcher
     /// </summary>
     public partial class MainWindow : Window
     {
-        private const string SERVER_PATH = "https://player-updates.example/Player_PC";
+        private static readonly string SERVER_PATH = System.Configuration.ConfigurationManager.AppSettings["SERVER_PATH"] ?? "https://player-updates.example/Player_PC";
 
         private const string DOWNLOAD_TEMP_NAME = "Download_temp";
         private const string PLAYER_FILE_NAME = "uniplayer.exe";
