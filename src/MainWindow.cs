@@ -119,7 +119,8 @@ namespace Uniplayer_Launcher
                 {
                     MessageBox.Show(e.Message);
                 }
-                DownloadVersionFile();
+                else
+                    DownloadVersionFile();
             }
 
         }
