@@ -128,6 +128,7 @@ namespace Uniplayer_Launcher
         //버전 파일 다운로드 완료.
         private void DownloadVersionFile_Completed(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            ((System.Net.WebClient)sender).Dispose();
             if (e.Cancelled || e.Error != null)
             {
                 if (m_nTryCnt > MAX_TRY_CNT)
@@ -206,6 +207,7 @@ namespace Uniplayer_Launcher
         //프로잭트 파일 다운로드 완료.
         private void DownloadFile_Completed(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            ((System.Net.WebClient)sender).Dispose();
             if (e.Cancelled || e.Error != null)
             {
                 if (m_nTryCnt > MAX_TRY_CNT)
