@@ -77,13 +77,13 @@ namespace Uniplayer_Launcher
             else
             {
                 //로컬에 설치된 버전 확인
-                m_cur_Player_Version = GetVersionToJsonFile(version_path);
+                m_cur_Player_Version = GetVersionFromJsonFile(version_path);
 
                 DownloadVersionFile();
             }
         }
 
-        private float GetVersionToJsonFile(string path)
+        private float GetVersionFromJsonFile(string path)
         {
             var obj = JObject.Parse(File.ReadAllText(path));
             float version = 0f;
@@ -149,7 +149,7 @@ namespace Uniplayer_Launcher
                 return;
             }
 
-            float server_version = GetVersionToJsonFile(local_version_path);
+            float server_version = GetVersionFromJsonFile(local_version_path);
 
             if (m_cur_Player_Version < server_version)
                 DownloadPlayer();
